@@ -11,6 +11,5 @@ public sealed class ColumnInfo
     public int Ordinal { get; init; }
     public bool IsMaskable { get; init; }
     public string? NotMaskableReason { get; init; }
-    /// <summary>The mask label the column already carries, if any.</summary>
     public string? ExistingMask { get; init; }
 }

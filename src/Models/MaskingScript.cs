@@ -4,7 +4,6 @@ namespace StingrayDbMasking.Models;
 public sealed class MaskingScript
 {
     public DatabaseProviderType Provider { get; init; }
-    /// <summary>Printed between statements; empty where none is needed.</summary>
     public string BatchSeparator { get; init; } = "";
     public List<ScriptStatement> Statements { get; } = [];
     public List<string> Warnings { get; } = [];

@@ -4,16 +4,12 @@ using StingrayDbMasking.Models;
 
 namespace StingrayDbMasking.Providers;
 
-/// <summary>
-/// A database engine's masking: reads its schema and roles, builds the scripts that apply and
-/// remove a profile, and previews data as a role sees it.
-/// </summary>
+/// <summary>A database engine's masking, and the helpers its providers share.</summary>
 public abstract class MaskingProviderBase
 {
     public abstract DatabaseProviderType Type { get; }
     public abstract string DisplayName { get; }
     public abstract string MaskingTechnology { get; }
-    /// <summary>What the server and the connection need for the scripts to run.</summary>
     public abstract string Requirements { get; }
     public abstract bool SupportsTransactionalScripts { get; }
     public abstract bool SupportsImpersonatedPreview { get; }
@@ -24,7 +20,7 @@ public abstract class MaskingProviderBase
     public abstract MaskingScript BuildApplyScript(MaskingPlan plan);
     public abstract MaskingScript BuildRemoveScript(MaskingPlan plan);
 
-    /// <summary>Up to maxRows rows of the table as asUser sees them, or as the connection's user when null.</summary>
+    /// <summary>The table's rows as asUser sees them, or as the connection's user when null.</summary>
     public abstract Task<DataPreview> PreviewDataAsync(DbConnection connection, MaskingPlan plan, TableInfo table, string? asUser, int maxRows, CancellationToken ct = default);
 
     /// <summary>Opens the connection unless it is open.</summary>
@@ -33,7 +29,7 @@ public abstract class MaskingProviderBase
         if (connection.State != ConnectionState.Open) await connection.OpenAsync(ct);
     }
 
-    /// <summary>Runs the query and maps each row.</summary>
+    /// <summary>Opens the connection, runs the query and maps each row.</summary>
     protected static async Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, Func<DbDataReader, T> map, CancellationToken ct)
     {
         await EnsureOpenAsync(connection, ct);
@@ -51,7 +47,7 @@ public abstract class MaskingProviderBase
 
     protected static bool GetBool(DbDataReader r, int ordinal) => !r.IsDBNull(ordinal) && r.GetBoolean(ordinal);
 
-    /// <summary>The category of a data type as information_schema names it; arrays (udt names such as _text) are Other.</summary>
+    /// <summary>The category of an information_schema type name; arrays (such as _text) are Other.</summary>
     protected static ColumnDataCategory Categorize(string dataType) => dataType switch
     {
         "character varying" or "character" or "text" => ColumnDataCategory.Text,
@@ -80,7 +76,7 @@ public abstract class MaskingProviderBase
         }
     }
 
-    /// <summary>Runs the command and reads its first result set, the rows, into a preview.</summary>
+    /// <summary>Runs the command and reads its rows into a preview.</summary>
     protected static async Task<DataPreview> ReadPreviewAsync(DbCommand cmd, string? asUser, CancellationToken ct)
     {
         await using var reader = await cmd.ExecuteReaderAsync(ct);
